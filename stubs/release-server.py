@@ -18,8 +18,11 @@ with open("/etc/hosts", "r+") as hosts:
 
 folder = tempfile.mkdtemp()
 key, cert = os.path.join(folder, "key.pem"), os.path.join(folder, "cert.pem")
+# Mono keeps every certificate it was told to trust; a subject of its own per run keeps it from
+# checking this one against an earlier run's.
+subject = "/CN=%s/O=stand-in %s" % (HOST, os.path.basename(folder))
 subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:3072", "-nodes", "-days", "2", "-keyout", key, "-out", cert,
-                "-subj", "/CN=" + HOST, "-addext", "subjectAltName=DNS:" + HOST], check=True, capture_output=True)
+                "-subj", subject, "-addext", "subjectAltName=DNS:" + HOST], check=True, capture_output=True)
 subprocess.run(["cert-sync", "--quiet", "--user", cert], check=True, capture_output=True)
 
 manifest = json.dumps({"schema": 1, "app_id": "cmd4l", "build_id": "CMD4L_V1_20261207", "revision": revision,
