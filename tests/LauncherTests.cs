@@ -20,6 +20,9 @@ public class LauncherTests
         return Assert.IsType<InvalidDataException>(e.InnerException).Message;
     }
 
+    private static void Click(Button button) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
+
     [Fact]
     public void StartShowsLogoFromResourceAndDisabledOpen()
     {
@@ -29,9 +32,6 @@ public class LauncherTests
             Assert.False(Field<Button>(form, "open").Enabled);
         }
     }
-
-    private static void Click(Button button) =>
-        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
 
     [Fact]
     public void DownloadRefusesStandInReleaseAtSignature()
