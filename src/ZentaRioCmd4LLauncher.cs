@@ -66,7 +66,7 @@ internal sealed class MainForm : Form
         using (Stream logoStream = typeof(MainForm).Assembly.GetManifestResourceStream("ZentaRioLogo.png"))
         {
             if (logoStream != null)
-            using (Image stream = Image.FromStream(logoStream)) logo.Image = new Bitmap(stream);
+                using (Image image = Image.FromStream(logoStream)) logo.Image = new Bitmap(image);
         }
         Controls.Add(logo);
 
