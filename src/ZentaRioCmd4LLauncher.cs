@@ -50,7 +50,7 @@ internal sealed class MainForm : Form
 
     public MainForm()
     {
-        Text = "ZentaRio CMD 4Leagends";
+        Text = ReleaseConfig.Name;
         ClientSize = new Size(500, 300);
         StartPosition = FormStartPosition.CenterScreen;
         BackColor = Color.FromArgb(15, 20, 31);
