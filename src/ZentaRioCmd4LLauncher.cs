@@ -102,7 +102,7 @@ internal sealed class MainForm : Form
             {
                 // Network and disk work run off the UI thread. Any exception resurfaces at the
                 // await and is caught below.
-                await Task.Run(new Action(Download));
+                await Task.Run(Download);
                 status.Text = "Đã xác minh bản phát hành. Bạn có thể mở ứng dụng.";
                 open.Enabled = true;
             }
