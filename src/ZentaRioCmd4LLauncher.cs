@@ -39,9 +39,9 @@ internal class Release
 internal sealed class MainForm : Form
 {
     /// <summary>
-    /// 26214400 = 25 × 1024 × 1024 bytes, the largest accepted executable.
+    /// The largest accepted executable, in bytes.
     /// </summary>
-    private const int Limit = 26214400;
+    private const int Limit = 25 * 1024 * 1024;
     private string saved;
     private string expectedHash;
     private readonly Button download = new Button();
